@@ -52,7 +52,7 @@ namespace FendaNix
         }
         protected override void OnStop()
         {
-
+            threadServicoEnvioEmail.Abort();
         }
 
         private void ProcessarEnvioEmail()
@@ -209,7 +209,7 @@ namespace FendaNix
             //criando a connectionstring
             if (!String.IsNullOrEmpty(password))
             {
-                connectionString = new ConnectionStringSettings("connDB", "Application Name=FendaNix;EntityAdminDatabase=" + databaseName +
+                connectionString = new ConnectionStringSettings("ConnDB", "Application Name=FendaNix;EntityAdminDatabase=" + databaseName +
                                                                                                     @";Database=" + databaseName +
                                                                                                     @";Host=" + instanceName +
                                                                                                     @";Port=" + port +
@@ -220,7 +220,7 @@ namespace FendaNix
             }
             else
             {
-                connectionString = new ConnectionStringSettings("connDB", "Application Name=FendaNix;EntityAdminDatabase=" + databaseName +
+                connectionString = new ConnectionStringSettings("ConnDB", "Application Name=FendaNix;EntityAdminDatabase=" + databaseName +
                                                                                                 @";Database=" + databaseName +
                                                                                                 @";Host=" + instanceName +
                                                                                                 @";Port=" + port +
