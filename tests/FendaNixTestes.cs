@@ -74,11 +74,16 @@ namespace FendaNix.Testes
             Assert.True(servico.Thread.Join(10000));
         }
 
-        [Fact]
-        public void FalhaDaExecucaoGravaEventoComConexaoSemSenha()
+        /// <summary>
+        /// Sem o procedimento, ou sem parametro_sistema já na partida, a execução falha e o serviço segue.
+        /// </summary>
+        [Theory]
+        [InlineData("PROCEDURE gerar_fila_email()", "gerar_fila_email")]
+        [InlineData("TABLE parametro_sistema", "parametro_sistema")]
+        public void FalhaDaExecucaoGravaEventoComConexaoSemSenha(string pObjeto, string pNome)
         {
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-            Executar("ALTER PROCEDURE gerar_fila_email() RENAME TO gerar_fila_email_ausente");
+            Executar("ALTER " + pObjeto + " RENAME TO " + pNome + "_ausente");
             var servico = new ServicoTeste();
             try
             {
@@ -89,13 +94,13 @@ namespace FendaNix.Testes
             finally
             {
                 servico.Parar();
-                Executar("ALTER PROCEDURE gerar_fila_email_ausente() RENAME TO gerar_fila_email");
+                Executar("ALTER " + pObjeto.Replace(pNome, pNome + "_ausente") + " RENAME TO " + pNome);
             }
 
             var entrada = new EventLog("FendaNix").Entries[0];
             Assert.Equal("ServicoGerarFilaEmail", entrada.Source);
             Assert.Equal(EventLogEntryType.Error, entrada.EntryType);
-            Assert.Contains("gerar_fila_email", entrada.Message);
+            Assert.Contains(pNome, entrada.Message);
             var conexao = entrada.Message.Substring(entrada.Message.IndexOf("Conexao:"));
             Assert.Contains("host=127.0.0.1", conexao, StringComparison.OrdinalIgnoreCase);
             Assert.DoesNotContain("password", conexao, StringComparison.OrdinalIgnoreCase);
@@ -105,7 +110,7 @@ namespace FendaNix.Testes
         public void ExecutarProcedimentoLeTempoPadraoAlterado()
         {
             var procedimento = new Repositorio.Services.FendaNix.FendaNix();
-            var tempoOriginal = procedimento.ParametroSistema.TempoPadraoProcessamento;
+            var tempoOriginal = (int)Executar("SELECT tempo_padrao_processamento FROM parametro_sistema");
             Executar("UPDATE parametro_sistema SET tempo_padrao_processamento = @tempo", new NpgsqlParameter("tempo", tempoOriginal + 1));
             try
             {

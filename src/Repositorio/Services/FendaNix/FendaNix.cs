@@ -10,9 +10,13 @@ namespace Repositorio.Services.FendaNix
     {
         public ParametroSistema ParametroSistema { get; set; }
 
+        /// <summary>
+        /// Começa com o tempo padrão de 5 minutos, que vale até a primeira execução ler parametro_sistema; assim o
+        /// serviço não cai quando o banco ainda não responde na partida.
+        /// </summary>
         public FendaNix()
         {
-            ParametroSistema = BuscarParametroSistema();
+            ParametroSistema = new ParametroSistema { TempoPadraoProcessamento = 5 };
         }
 
         /// <summary>
